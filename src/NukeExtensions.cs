@@ -1,3 +1,4 @@
+using Microsoft.Maui;
 using SyroNex.NukeProxy;
 using System.Runtime.CompilerServices;
 using UIKit;
@@ -53,5 +54,23 @@ public static class NukeExtensions
             ,null
         );
         return tcs.Task;
+    }
+
+    /// <summary>
+    /// Gives an image the padding that its source carries.
+    /// </summary>
+    /// <param name="image">The loaded image.</param>
+    /// <param name="imageSource">The source the image was loaded for.</param>
+    /// <returns>The image with that much room around it, or the image itself when the source has no padding.</returns>
+    public static UIImage AddImagePadding(this UIImage image, IImageSource imageSource)
+    {
+        if (imageSource is not IPadding { Padding.IsEmpty: false } padded)
+        {
+            return image;
+        }
+
+        // Negative alignment insets grow the image's alignment rectangle, which leaves room around the image.
+        var padding = padded.Padding;
+        return image.ImageWithAlignmentRectInsets(new UIEdgeInsets((nfloat)(-padding.Top), (nfloat)(-padding.Left), (nfloat)(-padding.Bottom), (nfloat)(-padding.Right)));
     }
 }
