@@ -1,12 +1,18 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Hosting;
 using SyroNex.ImageCaching.Nuke;
 
 // The app's part: build a MauiApp with the Nuke loaders, then ask them for each argument's image as a 2x screen would.
+NukeImageCachingService.VerboseLoggingEnabled = true;
 var builder = MauiApp.CreateBuilder();
+builder.Logging.AddConsole();
 builder.ConfigureNukeImageSources();
-var provider = builder.Build().Services.GetRequiredService<IImageSourceServiceProvider>();
+
+// Disposing the app at the end flushes the console logger's lines.
+using var app = builder.Build();
+var provider = app.Services.GetRequiredService<IImageSourceServiceProvider>();
 
 foreach (var arg in args)
 {

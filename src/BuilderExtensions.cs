@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Hosting;
 using System.Runtime.CompilerServices;
@@ -25,11 +27,12 @@ public static class BuilderExtensions
         // the built-in file and URI loaders for those source types.
         return builder.ConfigureImageSources(services =>
         {
-            services.AddService<IFileImageSource, NukeFileImageSourceService>();
+            // Each service is made with the app's logger, if it has one, so that verbose logging reaches it.
+            services.AddService<IFileImageSource>(svcs => new NukeFileImageSourceService(svcs.GetService<ILogger<NukeFileImageSourceService>>()));
 
             // URI sources go through the same cached remote loader as file names that hold a web
             // address.
-            services.AddService<IUriImageSource, NukeUriImageSourceService>();
+            services.AddService<IUriImageSource>(svcs => new NukeUriImageSourceService(svcs.GetService<ILogger<NukeUriImageSourceService>>()));
         });
     }
 }

@@ -14,6 +14,15 @@ namespace SyroNex.ImageCaching.Nuke;
 public class NukeFileImageSourceService : ImageSourceService, IImageSourceService<IFileImageSource>
 {
     /// <summary>
+    /// Initializes a new instance of the <see cref="NukeFileImageSourceService"/> class.
+    /// </summary>
+    /// <param name="logger">The logger that verbose logging writes to, if any.</param>
+    public NukeFileImageSourceService(ILogger<NukeFileImageSourceService>? logger = null)
+        : base(logger)
+    {
+    }
+
+    /// <summary>
     /// Asynchronously retrieves an image from the specified <see cref="IFileImageSource"/> using Nuke.
     /// </summary>
     /// <param name="imageSource">The file-based image source containing the file path.</param>

@@ -13,6 +13,15 @@ namespace SyroNex.ImageCaching.Nuke;
 public class NukeUriImageSourceService : ImageSourceService, IImageSourceService<IUriImageSource>
 {
     /// <summary>
+    /// Initializes a new instance of the <see cref="NukeUriImageSourceService"/> class.
+    /// </summary>
+    /// <param name="logger">The logger that verbose logging writes to, if any.</param>
+    public NukeUriImageSourceService(ILogger<NukeUriImageSourceService>? logger = null)
+        : base(logger)
+    {
+    }
+
+    /// <summary>
     /// Asynchronously retrieves an image from the specified URI-based image source.
     /// </summary>
     /// <param name="imageSource">The URI-based image source from which to retrieve the image.</param>

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Hosting;
 using SyroNex.NukeProxy;
@@ -106,11 +107,41 @@ public sealed class ImageSourceTests : IDisposable
     }
 
     [Fact]
+    public async Task VerboseLoggingWritesThroughTheAppsLogger()
+    {
+        var capture = new Capture();
+        var provider = Provider(builder => builder.Logging.AddProvider(capture));
+        await provider.LoadAsync(new FileSource("icon.png"), 2);
+        NukeImageCachingService.VerboseLoggingEnabled = true;
+        await provider.LoadAsync(new FileSource("icon.png"), 2);
+        await provider.LoadAsync(new UriSource(At("a")), 2);
+        NukeImageCachingService.VerboseLoggingEnabled = false;
+        Assert.Equal(["Loading image: icon.png", $"Loading image: {At("a")}"], capture.Lines);
+    }
+
+    [Fact]
     public async Task ImageGetsThePaddingOfItsSource()
     {
         var image = await Load(new PaddedSource("icon.png", new Thickness(1, 2, 3, 4)));
         Assert.Equal(new UIEdgeInsets(-2, -1, -4, -3), image!.AlignmentRectInsets);
         Assert.Equal(default, (await Load(new PaddedSource("icon.png", Thickness.Zero)))!.AlignmentRectInsets);
+    }
+}
+
+public sealed class Capture : ILoggerProvider, ILogger
+{
+    public List<string> Lines { get; } = new();
+
+    public ILogger CreateLogger(string category) => this;
+
+    public IDisposable? BeginScope<T>(T state) where T : notnull => null;
+
+    public bool IsEnabled(LogLevel level) => true;
+
+    public void Log<T>(LogLevel level, EventId id, T state, Exception? e, Func<T, Exception?, string> format) => Lines.Add(format(state, e));
+
+    public void Dispose()
+    {
     }
 }
 
