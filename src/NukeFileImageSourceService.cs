@@ -55,12 +55,12 @@ public class NukeFileImageSourceService : ImageSourceService, IImageSourceServic
 
         // Names without an http or https scheme are looked up as bundled files; anything else
         // falls through to the remote cache loader.
-        if ((!fileImageSource.File?.Contains("http://") ?? false) && (!fileImageSource.File?.Contains("https://") ?? false))
+        if (!fileImageSource.File.Contains("http://") && !fileImageSource.File.Contains("https://"))
         {
             var file = fileImageSource.File;
 
             // A name with no dot has no extension to split on, so it yields no image.
-            var idx = file!.LastIndexOf('.');
+            var idx = file.LastIndexOf('.');
             if (idx == -1)
             {
                 return null;
@@ -89,10 +89,7 @@ public class NukeFileImageSourceService : ImageSourceService, IImageSourceServic
             return null;
         }
 
-        if (cancellationToken.IsCancellationRequested)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-        }
+        cancellationToken.ThrowIfCancellationRequested();
 
         // This await takes no token, so cancellation only counts if it is requested before the
         // load starts.
