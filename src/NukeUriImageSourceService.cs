@@ -60,14 +60,11 @@ public class NukeUriImageSourceService : ImageSourceService, IImageSourceService
         cancellationToken.ThrowIfCancellationRequested();
 
         // A failed download surfaces here as the NullReferenceException raised by LoadImageAsync.
-        var result = await NukeExtensions.LoadImageAsync(uri!.AbsoluteUri);
+        var result = await NukeExtensions.LoadImageAsync(absoluteUri);
 
         // If cancellation was requested while loading, the image is thrown away instead of being
         // returned.
-        if (cancellationToken.IsCancellationRequested)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-        }
+        cancellationToken.ThrowIfCancellationRequested();
 
         return new ImageSourceServiceResult(result.AddImagePadding(uriImageSource));
     }
